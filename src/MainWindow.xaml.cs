@@ -30,6 +30,7 @@ namespace InterfaceTest
         private bool Bugging { get; set; } = false;
 
         private const int CE_COMMOK = 61;
+        private const string DesktopServer = "http://127.0.0.1:8080/interface.aspx";
 
         public MainWindow()
         {
@@ -548,7 +549,17 @@ namespace InterfaceTest
 
         private void buttonBrowserTest_Click(object sender, RoutedEventArgs e)
         {
+            textBrowserResults.Clear();
+            appendText(textBrowserResults, DesktopServer + "\r\n");
+            webTest.Navigate(DesktopServer);
+        }
 
+        private void webTest_LoadCompleted(object sender, System.Windows.Navigation.NavigationEventArgs e)
+        {
+            // On failure the browser loads its own error page instead of the one asked for
+            bool loaded = new Uri(DesktopServer).Equals(e.Uri);
+            appendText(textBrowserResults, loaded ? "Succeeded!\r\n" : "Failed to communicate!\r\n");
+            textBrowserResults.Background = new SolidColorBrush(loaded ? Color.FromRgb(0xee, 0xff, 0xee) : Color.FromRgb(0xff, 0xee, 0xee));
         }
    
         private void buttonSend_Click(object sender, RoutedEventArgs e)
