@@ -500,7 +500,7 @@ namespace InterfaceTest
                 command1 += "</commands></document>";
 
                 // Communications
-                var response = await client.PostAsync("http://127.0.0.1:8080/interface.aspx", new StringContent(command1));
+                var response = await client.PostAsync(DesktopServer, new StringContent(command1));
 
                 XElement results = XElement.Parse(await response.Content.ReadAsStringAsync());
                 if (!ocxCommCheck(int.Parse(results.Element("response").Value), "  StartCai"))
@@ -511,7 +511,7 @@ namespace InterfaceTest
 
                 Thread.Sleep(500);
                 command1 = command1.Replace("startcai", "endcai");
-                response = await client.PostAsync("http://127.0.0.1:8080/interface.aspx", new StringContent(command1));
+                response = await client.PostAsync(DesktopServer, new StringContent(command1));
 
                 results = XElement.Parse(await response.Content.ReadAsStringAsync());
                 if (!ocxCommCheck(int.Parse(results.Element("response").Value), "  EndCai"))
