@@ -39,15 +39,16 @@ namespace InterfaceTest.Trainer
                         continue;
 
                     byte[] response = new byte[9];
-                    bool b = SendBytes((byte)address, 2, 0x58, 0x4D, 0, 7, response);
-                    Close();
-                    if (b && response[1] == model)
+                    if (SendBytes((byte)address, 2, 0x58, 0x4D, 0, 7, response) && response[1] == model)
                         return true;
                 }
                 catch (Exception ex)
                 {
-                    Close();
                     ErrorText = ex.Message;
+                }
+                finally
+                {
+                    Close();
                 }
             }
 
