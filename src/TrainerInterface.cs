@@ -205,9 +205,11 @@ namespace InterfaceTest
 
                 try
                 {
-                    // Read may return fewer than rxCount bytes without throwing, so the rest of
-                    // rxData can keep its earlier contents.
-                    SerialDevice.Read(rxData, 0, rxCount);
+                    // Read may return fewer than rxCount bytes without throwing, so it is repeated
+                    // until the whole reply is in; a reply that stops short times out.
+                    int read = 0;
+                    while (read < rxCount)
+                        read += SerialDevice.Read(rxData, read, rxCount - read);
                     AddData(rxData);
                     System.Threading.Thread.Sleep(250);
                     return true;
@@ -230,7 +232,7 @@ namespace InterfaceTest
                 return false;
             }
 
-            // On a mismatch the port stays open; only a failed send closes it.
+            safeClose();
             if ( response[0] != (byte)address)
                 return false;
 
@@ -265,11 +267,13 @@ namespace InterfaceTest
                  // trap channels swap
                  if (pos == 24 && neg != 0)
                  {
-                     SetVoltages(0, 24);
+                     if (SetVoltages(0, 24))
+                         neg = 0;
                  }
                  else if (neg == 24 && pos != 0)
                  {
-                     SetVoltages(24, 0);
+                     if (SetVoltages(24, 0))
+                         pos = 0;
                  }
                  
                  Neg = neg;
@@ -294,11 +298,11 @@ namespace InterfaceTest
             catch (Exception )
             {
                 ErrorText = "bad info...";
+                safeClose();
+                return false;
             }
 
             safeClose();
-            // Returns true even when decoding failed; callers must check ErrorText to tell a bad
-            // reply from a good one.
             return true;
         }
         public bool GetVersion()
@@ -568,14 +572,12 @@ namespace InterfaceTest
                 next = (byte)((response[2] & 0xbf) | (byte)(0x40 * value));
             }
 
-            // The result of this write is ignored, so the method returns true even if the switch
-            // change failed.
-            SendBytes(750, (byte)Address, 3, (byte)'P', (byte)'S', next, 14, response);
+            bool b = SendBytes(750, (byte)Address, 3, (byte)'P', (byte)'S', next, 14, response);
   
             safeClose();
 
             System.Threading.Thread.Sleep(100);
-            return true;
+            return b;
         }
 
         public bool SetVoltages(int neg, int pos)
@@ -762,37 +764,45 @@ namespace InterfaceTest
                 return false;
 
             // Each entry has the form letter, one digit, two digits, e.g. "F312" sends icon 0xF3
-            // and range 12. A short or non-numeric entry throws, so an empty string or a trailing
-            // separator also throws.
+            // and range 12. A short or non-numeric entry throws after the port is closed, so an
+            // empty string or a trailing separator also throws.
             string[] list = faults.ToUpper().Split(new char[] { ',', ';' });
-            foreach (string l in list)
+            try
             {
-                int s = int.Parse(l.Substring(1, 1));
-
-                byte icon = 0;
-                // Letters other than C, F and E leave icon at 0 and still send the entry.
-                switch (l[0])
+                foreach (string l in list)
                 {
-                    case 'C':
-                        icon = (byte)(0xc0 + s);
-                        break;
-                    case 'F':
-                        icon = (byte)(0xf0 + s);
-                        break;
-                    case 'E':
-                        icon = (byte)(0xe0 + s);
-                        break;
-                }
+                    int s = int.Parse(l.Substring(1, 1));
 
-                byte range = (byte)int.Parse(l.Substring(2, 2));
+                    byte icon = 0;
+                    // Letters other than C, F and E leave icon at 0 and still send the entry.
+                    switch (l[0])
+                    {
+                        case 'C':
+                            icon = (byte)(0xc0 + s);
+                            break;
+                        case 'F':
+                            icon = (byte)(0xf0 + s);
+                            break;
+                        case 'E':
+                            icon = (byte)(0xe0 + s);
+                            break;
+                    }
 
-                byte[] response = new byte[18];
-                // On a failed send the port is closed and the remaining entries are not sent.
-                if (!SendBytes(750, (byte)Address, 2, icon, range, 0, 14, response))
-                {
-                    safeClose();
-                    return false;
+                    byte range = (byte)int.Parse(l.Substring(2, 2));
+
+                    byte[] response = new byte[18];
+                    // On a failed send the port is closed and the remaining entries are not sent.
+                    if (!SendBytes(750, (byte)Address, 2, icon, range, 0, 14, response))
+                    {
+                        safeClose();
+                        return false;
+                    }
                 }
+            }
+            catch (Exception)
+            {
+                safeClose();
+                throw;
             }
 
             safeClose();
