@@ -45,20 +45,19 @@ namespace InterfaceTest
             try
             {
 				// Display app version at head of Windows box
-				var nameParts = Assembly.GetExecutingAssembly().GetName();
-				var ver = nameParts.Version;
+				var ver = Assembly.GetExecutingAssembly().GetName().Version;
                 textWindowsResults.AppendText("Interface Test Version: " + ver + "\r\n");
 
                 var programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles).Replace(" (x86)","");    // On 32-bit Window will be different for 64x
                 var programFilesX86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);    // On 32-bit may be null
 
                 // Get computer name
-                var key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\ComputerName\\ActiveComputerName") as RegistryKey;
+                var key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\ComputerName\\ActiveComputerName");
                 textWindowsResults.AppendText("Computer: " + (String)key.GetValue("ComputerName") + "\r\n");
                 textWindowsResults.AppendText("User: " + Environment.UserName + "\r\n");
 
                 // OS Version
-                key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion") as RegistryKey;
+                key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion");
                 textWindowsResults.AppendText("Product: " + (String)key.GetValue("ProductName") + "\r\n");
                 textWindowsResults.AppendText("Version: " + (String)key.GetValue("ReleaseId") + "\r\n");
                 textWindowsResults.AppendText("Build: " + (String)key.GetValue("CurrentBuild") + "." + (int)key.GetValue("UBR"));
@@ -67,7 +66,7 @@ namespace InterfaceTest
 
 				// .NET Framework 4.x Version
 				String dotNetFullInstalledVersion = "Not detected";
-                key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4\\Full") as RegistryKey;
+                key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\v4\\Full");
                 if (key != null && key.GetValue("Release") != null)
                 {
                     int v = (int)key.GetValue("Release");
@@ -111,7 +110,7 @@ namespace InterfaceTest
                 textWindowsResults.AppendText(".NET Core: " + dotNetCoreInstalledVersion + "\r\n");
 
 				// IE Version
-                key = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Internet Explorer") as RegistryKey;
+                key = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Internet Explorer");
                 String ieVersion = (string)key.GetValue("svcVersion");
                 if (ieVersion == null)
                     ieVersion = (string)key.GetValue("Version");
@@ -140,13 +139,13 @@ namespace InterfaceTest
 
 				// Chrome version
 				String chromeVersion = null;
-                key = Registry.LocalMachine.OpenSubKey("Software\\Wow6432Node\\Google\\Update\\Clients") as RegistryKey;
+                key = Registry.LocalMachine.OpenSubKey("Software\\Wow6432Node\\Google\\Update\\Clients");
                 if (key == null)
-                    key = Registry.CurrentUser.OpenSubKey("Software\\Wow6432Node\\Google\\Update\\Clients") as RegistryKey;
+                    key = Registry.CurrentUser.OpenSubKey("Software\\Wow6432Node\\Google\\Update\\Clients");
                 if (key == null)
-                    key = Registry.LocalMachine.OpenSubKey("Software\\Google\\Update\\Clients") as RegistryKey;
+                    key = Registry.LocalMachine.OpenSubKey("Software\\Google\\Update\\Clients");
                 if (key == null)
-                    key = Registry.CurrentUser.OpenSubKey("Software\\Google\\Update\\Clients") as RegistryKey;
+                    key = Registry.CurrentUser.OpenSubKey("Software\\Google\\Update\\Clients");
                 if (key != null)
                 {
                     var names = key.GetSubKeyNames();
@@ -173,7 +172,7 @@ namespace InterfaceTest
 
 
                 // OCX installed?
-                key = Registry.ClassesRoot.OpenSubKey("CLSID\\{72F9A46E-2B3E-4FD1-82B2-49F1B70832E2}") as RegistryKey;
+                key = Registry.ClassesRoot.OpenSubKey("CLSID\\{72F9A46E-2B3E-4FD1-82B2-49F1B70832E2}");
                 string ocxVersion = "";
                 if (key != null) 
                 { 
@@ -441,15 +440,14 @@ namespace InterfaceTest
                         return false;
 
                     // What port did it hunt?
-                    var nidatrainerRegistryKey = (RegistryKey)Registry.CurrentUser.OpenSubKey("Software\\SydetoCorp\\Controls\\Cai\\SydetoTrainer\\Immediate");
+                    var nidatrainerRegistryKey = Registry.CurrentUser.OpenSubKey("Software\\SydetoCorp\\Controls\\Cai\\SydetoTrainer\\Immediate");
                     var port = (int)nidatrainerRegistryKey.GetValue("M130Port_" + ocx.Address);
                     appendText(textSoftwareResults, "    Port: " + (port == 0 ? "USB" : "COM" + port) + "\r\n");
 
                     if (!ocxCommCheck(ocx.StartCai(), "  StartCai"))
                         return false;
 
-                    var test = ocx.EndCai();
-                    if (!ocxCommCheck(test, "  EndCai"))
+                    if (!ocxCommCheck(ocx.EndCai(), "  EndCai"))
                         return false;
 
                     appendText(textSoftwareResults, "  All communications succeeded!\r\n");
@@ -565,7 +563,7 @@ namespace InterfaceTest
         private void buttonSend_Click(object sender, RoutedEventArgs e)
         {
             // Send results
-            var key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\ComputerName\\ActiveComputerName") as RegistryKey;
+            var key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\ComputerName\\ActiveComputerName");
             String computerName = (String)key.GetValue("ComputerName");
             string results = "Windows\r\n-------\r\n" + textWindowsResults.Text + "\r\n\r\n" + "HARDWARE\r\n---\r\n" + textHardwareResults.Text + "\r\n\r\n" + "SOFTWARE\r\n---\r\n" + textSoftwareResults.Text + "\r\n\r\n";
             results = results.Replace("<", "&lt;").Replace(">", "&gt;");
