@@ -121,18 +121,18 @@ namespace InterfaceTest
 				key = Registry.LocalMachine.OpenSubKey("Software\\Clients\\StartMenuInternet\\Microsoft Edge\\shell\\open\\command");
 				if (key != null)
 				{
-					var path2 = ((string)key.GetValue("")).Trim('"');
-					if (File.Exists(path2))
-						edgeVersion = FileVersionInfo.GetVersionInfo(path2).FileVersion;
+					var edgePath = ((string)key.GetValue("")).Trim('"');
+					if (File.Exists(edgePath))
+						edgeVersion = FileVersionInfo.GetVersionInfo(edgePath).FileVersion;
 				}
 				textWindowsResults.AppendText("Edge Version: " + (edgeVersion ?? "Not Installed") + "\r\n");
 
 				// Edge Dev version
 				String edgeDevVersion = null;
-				var path3 = programFilesX86 + "\\Microsoft\\Edge Dev\\Application\\msedge.exe";
-				if (File.Exists(path3))
+				var edgeDevPath = programFilesX86 + "\\Microsoft\\Edge Dev\\Application\\msedge.exe";
+				if (File.Exists(edgeDevPath))
 				{
-					edgeDevVersion = FileVersionInfo.GetVersionInfo(path3).FileVersion;
+					edgeDevVersion = FileVersionInfo.GetVersionInfo(edgeDevPath).FileVersion;
 
 				}
 				textWindowsResults.AppendText("Edge Dev Version: " + (edgeDevVersion ?? "Not Installed") + "\r\n");
@@ -163,10 +163,10 @@ namespace InterfaceTest
 
 				// Firefox version
 				String firefoxVersion = null;
-                var path1 = programFiles + "\\Mozilla Firefox\\firefox.exe";
-                if (File.Exists(path1))
+                var firefoxPath = programFiles + "\\Mozilla Firefox\\firefox.exe";
+                if (File.Exists(firefoxPath))
                 {
-                    firefoxVersion = FileVersionInfo.GetVersionInfo(path1).FileVersion;
+                    firefoxVersion = FileVersionInfo.GetVersionInfo(firefoxPath).FileVersion;
                 }
                 textWindowsResults.AppendText("Firefox Version: " + (firefoxVersion ?? "Not Installed") + "\r\n");
 
@@ -186,8 +186,8 @@ namespace InterfaceTest
                 string serviceVersion = "";
                 if (srvc != null)
                 {
-                    var key2 = Registry.LocalMachine.OpenSubKey("system\\CurrentControlSet\\services\\" + srvc.ServiceName);
-                    serviceVersion = FileVersionInfo.GetVersionInfo(((string)key2.GetValue("ImagePath")).Trim('"')).FileVersion;
+                    var serviceKey = Registry.LocalMachine.OpenSubKey("system\\CurrentControlSet\\services\\" + srvc.ServiceName);
+                    serviceVersion = FileVersionInfo.GetVersionInfo(((string)serviceKey.GetValue("ImagePath")).Trim('"')).FileVersion;
                 }
                 textWindowsResults.AppendText("Sydeto Trainer Service: " + (srvc == null ? "Not installed" : (srvc.Status != ServiceControllerStatus.Running ? "Not running" : "Running") + "  " + serviceVersion) + "\r\n");
                 Service = srvc != null && srvc.Status == ServiceControllerStatus.Running; 
@@ -493,12 +493,12 @@ namespace InterfaceTest
             try
             {
                 var client = new HttpClient();
-                var command1 = "<?xml version=\"1.0\" ?><document><commands type=\"130E\">";
-                command1 += "<command action=\"startcai\" address=\"0\" />";
-                command1 += "</commands></document>";
+                var command = "<?xml version=\"1.0\" ?><document><commands type=\"130E\">";
+                command += "<command action=\"startcai\" address=\"0\" />";
+                command += "</commands></document>";
 
                 // Communications
-                var response = await client.PostAsync(DesktopServer, new StringContent(command1));
+                var response = await client.PostAsync(DesktopServer, new StringContent(command));
 
                 XElement results = XElement.Parse(await response.Content.ReadAsStringAsync());
                 if (!ocxCommCheck(int.Parse(results.Element("response").Value), "  StartCai"))
@@ -508,8 +508,8 @@ namespace InterfaceTest
                 }
 
                 Thread.Sleep(500);
-                command1 = command1.Replace("startcai", "endcai");
-                response = await client.PostAsync(DesktopServer, new StringContent(command1));
+                command = command.Replace("startcai", "endcai");
+                response = await client.PostAsync(DesktopServer, new StringContent(command));
 
                 results = XElement.Parse(await response.Content.ReadAsStringAsync());
                 if (!ocxCommCheck(int.Parse(results.Element("response").Value), "  EndCai"))
@@ -577,8 +577,8 @@ namespace InterfaceTest
             {
                 Stream rs = wb.GetResponse().GetResponseStream();
                 StreamReader sr = new StreamReader(rs);
-                string Content = sr.ReadToEnd();
-                textCode.Text = Content;
+                string content = sr.ReadToEnd();
+                textCode.Text = content;
                 sr.Close();
                 rs.Close();
             }
