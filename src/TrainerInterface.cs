@@ -197,7 +197,7 @@ namespace InterfaceTest
                 }
 
                 // With txCount 3 this writes 7 bytes, ending at b2.
-                SerialDevice.Write(buffer, 0, 4 + (int)txCount);
+                SerialDevice.Write(buffer, 0, 4 + txCount);
 
                 // The caller's delay gives the board time to reply before the read; SendDelay only
                 // reaches this in GetInfo.
@@ -549,27 +549,27 @@ namespace InterfaceTest
             {
                 // Each mask clears one switch bit before setting it from value; value is expected
                 // to be 0 or 1, since e.g. 2 for AC1 would set 0x04, the DC1 bit.
-                next = (byte)((response[2] & 0xfd) | (byte)(2 * value));
+                next = (byte)((response[2] & 0xfd) | 2 * value);
             }
             else if (switchx == "DC1")
             {
-                next = (byte)((response[2] & 0xfb) | (byte)(4 * value));
+                next = (byte)((response[2] & 0xfb) | 4 * value);
             }
             else if (switchx == "AC2")
             {
-                next = (byte)((response[2] & 0xf7) | (byte)(8 * value));
+                next = (byte)((response[2] & 0xf7) | 8 * value);
             }
             else if (switchx == "DC2")
             {
-                next = (byte)((response[2] & 0xef) | (byte)(0x10 * value));
+                next = (byte)((response[2] & 0xef) | 0x10 * value);
             }
             else if (switchx == "SP3")
             {
-                next = (byte)((response[2] & 0xdf) | (byte)(0x20 * value));
+                next = (byte)((response[2] & 0xdf) | 0x20 * value);
             }
             else if (switchx == "DC3")
             {
-                next = (byte)((response[2] & 0xbf) | (byte)(0x40 * value));
+                next = (byte)((response[2] & 0xbf) | 0x40 * value);
             }
 
             bool b = SendBytes(750, (byte)Address, 3, (byte)'P', (byte)'S', next, 14, response);
@@ -617,8 +617,8 @@ namespace InterfaceTest
                     break;
             }
 
-            byte[] tmp = new byte[18];
-            if (!SendBytes(750, (byte)Address, 2, (byte)'-', bits, 0, 14, tmp))
+            byte[] response = new byte[18];
+            if (!SendBytes(750, (byte)Address, 2, (byte)'-', bits, 0, 14, response))
             {
                 safeClose(); 
                 return false;
@@ -648,7 +648,7 @@ namespace InterfaceTest
                     break;
             }
 
-            if (!SendBytes(750, (byte)Address, 2, (byte)'+', bits, 0, 14, tmp))
+            if (!SendBytes(750, (byte)Address, 2, (byte)'+', bits, 0, 14, response))
             {
                 safeClose(); 
                 return false;
@@ -677,8 +677,8 @@ namespace InterfaceTest
                     break;
             }
 
-            byte[] tmp = new byte[18];
-            if (!SendBytes(750, (byte)Address, 3, (byte)'X', (byte)'+', bits, 2, tmp))
+            byte[] response = new byte[18];
+            if (!SendBytes(750, (byte)Address, 3, (byte)'X', (byte)'+', bits, 2, response))
             {
                 safeClose(); 
                 return false;
@@ -698,8 +698,8 @@ namespace InterfaceTest
             // values of 16 or more spill into the other nibble or are cut by the byte cast.
             byte bits = (byte)((bncin << 4) + bncout);
 
-            byte[] tmp = new byte[2];
-            if (!SendBytes(750, (byte)Address, 3, (byte)'X', (byte)'B', bits, 2, tmp))
+            byte[] response = new byte[2];
+            if (!SendBytes(750, (byte)Address, 3, (byte)'X', (byte)'B', bits, 2, response))
             {
                 safeClose(); 
                 return false;
@@ -717,8 +717,8 @@ namespace InterfaceTest
 
             byte bits = (byte)speaker;
 
-            byte[] tmp = new byte[2];
-            if (!SendBytes(750, (byte)Address, 3, (byte)'X', (byte)'S', bits, 2, tmp))
+            byte[] response = new byte[2];
+            if (!SendBytes(750, (byte)Address, 3, (byte)'X', (byte)'S', bits, 2, response))
             {
                 safeClose();
                 return false;
@@ -769,13 +769,13 @@ namespace InterfaceTest
             string[] list = faults.ToUpper().Split(new char[] { ',', ';' });
             try
             {
-                foreach (string l in list)
+                foreach (string entry in list)
                 {
-                    int s = int.Parse(l.Substring(1, 1));
+                    int s = int.Parse(entry.Substring(1, 1));
 
                     byte icon = 0;
                     // Letters other than C, F and E leave icon at 0 and still send the entry.
-                    switch (l[0])
+                    switch (entry[0])
                     {
                         case 'C':
                             icon = (byte)(0xc0 + s);
@@ -788,7 +788,7 @@ namespace InterfaceTest
                             break;
                     }
 
-                    byte range = (byte)int.Parse(l.Substring(2, 2));
+                    byte range = (byte)int.Parse(entry.Substring(2, 2));
 
                     byte[] response = new byte[18];
                     // On a failed send the port is closed and the remaining entries are not sent.
